@@ -1086,7 +1086,7 @@ if ($storageMode -eq 'NativeVhd') {{
   $vhdCreated = $false
   for ($vhdCreateAttempt = 1; $vhdCreateAttempt -le 3 -and -not $vhdCreated; $vhdCreateAttempt++) {{
     $vhdPath = Join-Path $vhdDirectory ('ValmeLix-' + [guid]::NewGuid().ToString('N') + '.vhdx')
-    $vhdRelativePath = '\PureOS\NativeBoot\' + [IO.Path]::GetFileName($vhdPath)
+    $vhdRelativePath = '\ValmeLix\NativeBoot\' + [IO.Path]::GetFileName($vhdPath)
     if (Test-Path -LiteralPath $vhdPath) {{ throw 'ValmeLix selected a VHDX path that already exists. No file was changed.' }}
     $journalState.VhdPath = $vhdPath
     $journalState.VhdRelativePath = $vhdRelativePath
