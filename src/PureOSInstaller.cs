@@ -7,12 +7,4 @@ namespace QuasaLia
         SeparatePartition,
         NativeVhd
     }
-
-    public enum StorageSourceKind
-    {
-        ExistingUnallocated,
-        OnlineRelocation,
-        SafeShrink,
-        NativeVhd
-    }
 }

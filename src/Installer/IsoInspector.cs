@@ -8,6 +8,7 @@ using System.Xml;
 using System.Xml.Linq;
 using DiscUtils;
 using DiscUtils.Iso9660;
+using DiscUtils.Streams;
 using DiscUtils.Udf;
 using DiscUtils.Wim;
 

@@ -1,4 +1,3 @@
-using QuasaLia.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
