@@ -46,11 +46,14 @@ public partial class MainWindow : Window
             StatusText.Text = "Rechecking the approved installation…";
             var volume = ReadJsonList<VolumeInfo>(await PowerShell.RunAsync(DiskScripts.DiscoverVolumes, timeout: CheckTimeout))
                 .FirstOrDefault(v => string.Equals(v.DriveLetter, handoff.SourceDriveLetter, StringComparison.OrdinalIgnoreCase));
-            if (volume is null || volume.DiskNumber != handoff.DiskNumber || volume.PartitionNumber != handoff.PartitionNumber ||
+            if (volume is null)
+                throw new InvalidOperationException("The selected drive changed after it was approved. Pick it again.");
+            // Check the identity that the install script will receive: the capacity check refreshes it.
+            List<StorageOption> options = await LoadStorageOptionsAsync(volume);
+            if (volume.DiskNumber != handoff.DiskNumber || volume.PartitionNumber != handoff.PartitionNumber ||
                 volume.PartitionUniqueId != handoff.PartitionUniqueId || volume.DiskUniqueId != handoff.DiskUniqueId)
                 throw new InvalidOperationException("The selected drive changed after it was approved. Pick it again.");
-            StorageOption option = (await LoadStorageOptionsAsync(volume))
-                .FirstOrDefault(o => o.Kind == handoff.StorageKind && o.OffsetBytes == handoff.StorageOffsetBytes)
+            StorageOption option = options.FirstOrDefault(o => o.Kind == handoff.StorageKind && o.OffsetBytes == handoff.StorageOffsetBytes)
                 ?? throw new InvalidOperationException("The selected drive changed after it was approved: its storage choice is no longer available.");
             IsoValidation validation = await IsoInspector.ValidateAsync(handoff.IsoPath, ProgressReporter());
             if (!validation.IsWindowsSetupIso || !string.Equals(validation.Sha256, handoff.IsoSha256, StringComparison.OrdinalIgnoreCase))
