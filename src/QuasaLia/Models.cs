@@ -125,7 +125,7 @@ public sealed class StorageOption
     {
         Kind = StorageSourceKind.NativeVhd,
         AvailableBytes = sizeBytes,
-        DisplayName = $"Keep this drive unchanged — create a PureOS VHDX file (up to {sizeBytes / 1024.0 / 1024.0 / 1024.0:N1} GB)"
+        DisplayName = $"Keep this drive unchanged — create a ValmeLix VHDX file (up to {sizeBytes / 1024.0 / 1024.0 / 1024.0:N1} GB)"
     };
 }
 

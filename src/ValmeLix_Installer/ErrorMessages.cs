@@ -24,6 +24,7 @@ internal static class ErrorMessages
     {
         string text = CleanTechnical(raw);
         if (string.IsNullOrWhiteSpace(text)) { return "Something went wrong. Try again."; }
+        if (ContainsAny(text, "valmelix_install_cancelled")) { return "Cancelled, but Windows couldn't confirm the cleanup. Open the recovery journal for details."; }
         if (ContainsAny(text, "cancelled", "canceled", "operation was cancelled")) { return "Cancelled. Nothing was changed."; }
         if (ContainsAny(text, "access is denied", "access denied", "administrator access", "elevation", "error: 740", "win32 5")) { return "Windows blocked the app. Reopen it as administrator."; }
         if (ContainsAny(text, "bitlocker", "encrypted", "encryption state", "protection is active")) { return "BitLocker is blocking this drive. Turn it off and try again."; }

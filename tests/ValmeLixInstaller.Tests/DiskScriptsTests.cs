@@ -57,6 +57,7 @@ public class DiskScriptsTests
         Assert.Contains("$storageMode = 'NativeVhd'", script);
         Assert.Contains(@"$vhdRelativePath = '\ValmeLix\NativeBoot\' +", script);
         Assert.DoesNotContain(@"\PureOS\", script);
+        Assert.Contains("create a ValmeLix VHDX file", StorageOption.FromNativeVhd(100UL << 30).DisplayName);
     }
 
     [Fact]
